@@ -1,0 +1,5 @@
+using System.Windows;
+
+namespace PolicyEditor;
+
+public partial class App : Application { }
