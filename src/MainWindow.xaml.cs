@@ -18,9 +18,10 @@ public partial class MainWindow : Window
     public MainWindow()
     {
         InitializeComponent();
+        DataContext = new ViewModels.MainViewModel();
         // F5 = 更新
         InputBindings.Add(new KeyBinding(
-            new SimpleCommand(() => Vm.RefreshAllCommand.Execute(null)),
+            new SimpleCommand(() => Refresh_Click(this, new RoutedEventArgs())),
             Key.F5, ModifierKeys.None));
     }
 

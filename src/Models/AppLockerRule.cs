@@ -4,6 +4,9 @@ namespace PolicyEditor.Models;
 
 public enum AppLockerAction { Allow, Deny }
 
+/// <summary>
+/// Hash exists here, but the edit dialog offers only Path and Publisher.
+/// </summary>
 public enum AppLockerRuleType { Path, Hash, Publisher }
 
 public enum AppLockerCollection { Exe, Msi, Script, Appx }

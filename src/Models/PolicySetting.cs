@@ -2,8 +2,10 @@ using CommunityToolkit.Mvvm.ComponentModel;
 
 namespace PolicyEditor.Models;
 
-public enum SettingType { Boolean, Dropdown, Custom }
-public enum HiveType { HKLM, HKCU }
+public enum SettingType { Toggle, Dropdown, Number }
+/// <summary>
+/// NotConfigured is the first member, so it is the default value of this enum.
+/// </summary>
 public enum SettingState { NotConfigured, Enabled, Disabled }
 
 public class PolicySetting
