@@ -68,7 +68,9 @@ public class AppLockerServiceTests
         Assert.Equal(kept.Id, Assert.Single(_svc.GetCurrentRules().Item1).Id);
 
         Assert.True(_svc.ClearPolicy().Item1);
-        Assert.Equal((0, (string?)null), (_svc.GetCurrentRules().Item1.Count, _svc.GetCurrentRules().Item2));
+        var (rules, err) = _svc.GetCurrentRules();
+        Assert.Empty(rules);
+        Assert.Null(err);
     }
 
     [Fact]
