@@ -89,7 +89,8 @@ public partial class AppLockerRuleEditDialog : Window
             ? AppLockerRuleType.Publisher : AppLockerRuleType.Path;
 
         // Path and publisher fields are both kept whatever the rule type, so switching type in the
-        // dialog does not lose the hidden values.
+        // dialog does not lose the hidden values. The dialog has no version field, so an edited
+        // rule keeps its Version.
         Result = new AppLockerRule
         {
             Name          = NameBox.Text.Trim(),
@@ -101,7 +102,8 @@ public partial class AppLockerRuleEditDialog : Window
             Path          = PathBox.Text.Trim(),
             PublisherName = PublisherBox.Text.Trim(),
             ProductName   = ProductBox.Text.Trim(),
-            BinaryName    = BinaryBox.Text.Trim()
+            BinaryName    = BinaryBox.Text.Trim(),
+            Version       = _original?.Version ?? "*"
         };
 
         // Setting DialogResult closes the dialog, so Result must already be assigned.
