@@ -77,7 +77,7 @@ public partial class AppLockerRuleEditDialog : Window
         var action = (ActionCombo.SelectedItem as ComboBoxItem)?.Tag as string == "Deny"
             ? AppLockerAction.Deny : AppLockerAction.Allow;
 
-        var collection = (CollectionCombo.SelectedItem as ComboBoxItem)?.Tag as string switch
+        var collection = ((CollectionCombo.SelectedItem as ComboBoxItem)?.Tag as string) switch
         {
             "Msi"    => AppLockerCollection.Msi,
             "Script" => AppLockerCollection.Script,
