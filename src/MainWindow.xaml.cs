@@ -131,7 +131,7 @@ public partial class MainWindow : Window
 }
 
 // ── 汎用コマンド ──
-public class SimpleCommand : System.Windows.Input.ICommand
+public class SimpleCommand : ICommand
 {
     private readonly Action _execute;
     public SimpleCommand(Action execute) => _execute = execute;
