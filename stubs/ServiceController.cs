@@ -4,6 +4,8 @@ namespace System.ServiceProcess;
 
 public enum ServiceControllerStatus { Stopped = 1, Running = 4 }
 
+public enum ServiceStartMode { Automatic = 2, Disabled = 4 }
+
 public sealed class ServiceController(string name) : IDisposable
 {
     private static readonly Dictionary<string, ServiceControllerStatus> Statuses =

@@ -32,13 +32,13 @@ public class AppLockerService
 
     /// <summary>
     /// The service manager refuses to change the start type of this protected service, so the
-    /// start type is set through its registry value (2 = automatic).
+    /// start type is set through its registry value.
     /// </summary>
     public (bool, string) EnsureServiceRunning()
     {
         try
         {
-            SetServiceStart(2);
+            SetServiceStart(ServiceStartMode.Automatic);
             using var sc = new ServiceController(ServiceName);
             if (sc.Status != ServiceControllerStatus.Running)
             {
@@ -65,7 +65,7 @@ public class AppLockerService
                     sc.WaitForStatus(ServiceControllerStatus.Stopped, ServiceTimeout);
                 }
             }
-            SetServiceStart(4);
+            SetServiceStart(ServiceStartMode.Disabled);
             return (true, "AppIDSvc を停止しました。");
         }
         catch (Exception e)
@@ -74,10 +74,10 @@ public class AppLockerService
         }
     }
 
-    private static void SetServiceStart(int start)
+    private static void SetServiceStart(ServiceStartMode start)
     {
         using var key = Registry.LocalMachine.CreateSubKey(ServiceKeyPath);
-        key.SetValue("Start", start, RegistryValueKind.DWord);
+        key.SetValue("Start", (int)start, RegistryValueKind.DWord);
     }
 
     /// <summary>
